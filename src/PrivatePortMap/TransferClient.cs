@@ -57,6 +57,14 @@ sealed class TransferClient : IDisposable
         response.EnsureSuccessStatusCode();
         return (await response.Content.ReadFromJsonAsync<PairingCode>(shutdown.Token))!;
     }
+    public static async Task<PairingCode> CreateInvitationAsync(Uri relay, string token, CancellationToken cancellation, bool permanent = false)
+    {
+        using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { BaseAddress = relay, Timeout = TimeSpan.FromSeconds(5) };
+        http.DefaultRequestHeaders.Authorization = new("Bearer", token);
+        using var response = await http.PostAsync(permanent ? "pairing/permanent" : "pairing/create", null, cancellation);
+        response.EnsureSuccessStatusCode();
+        return (await response.Content.ReadFromJsonAsync<PairingCode>(cancellation))!;
+    }
     public void SetDeviceName(string name) => deviceName = name;
 
     public void SetRemotePolicy(RemotePolicy policy) => remotePolicy = policy;

@@ -131,7 +131,8 @@ public partial class MainWindow : Window
     {
         try
         {
-            (Uri relay, string hostToken) settings = await HostSettingsClient.DiscoverAsync(windowLifetime.Token);
+            (Uri relay, string hostToken) settings = await InstalledRole.DiscoverHostAsync(
+                TryRelayAddress(RelayAddress.Password, out Uri? configured) ? configured : null, windowLifetime.Token);
             RelayAddress.Password = settings.relay.AbsoluteUri;
             DeviceToken.Password = settings.hostToken;
             HostConnectButton.Visibility = Visibility.Collapsed;
@@ -294,6 +295,18 @@ public partial class MainWindow : Window
             creatingInvitation = false;
             InviteButton.IsEnabled = client is not null;
         }
+    }
+
+    private Task<PairingCode> CreatePermanentClientInvitationAsync(CancellationToken cancellation) =>
+        TransferClient.CreateInvitationAsync(new Uri(RelayAddress.Password.Trim()), DeviceToken.Password.Trim(), cancellation, permanent: true);
+
+    private async Task<PairingResult> RedeemPairingAsync(HttpClient http, Uri relay, string redemptionSecret, string code, CancellationToken cancellation)
+    {
+        using HttpResponseMessage response = await http.PostAsJsonAsync(new Uri(relay, "pairing/redeem"), new PairingRedemption(code, redemptionSecret), cancellation);
+        PairingResult pairing = await response.EnsureSuccessStatusCode().Content.ReadFromJsonAsync<PairingResult>(cancellation)
+            ?? throw new InvalidDataException("中继返回的配对结果无效。");
+        DeviceToken.Password = pairing.TransferKey;
+        return pairing;
     }
 
     private static void CopySensitiveText(string text)
