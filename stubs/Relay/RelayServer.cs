@@ -141,6 +141,30 @@ public static class RelayServer
                 return Results.Ok(new PairingResult(Issue(), "Temporary"));
             }
         });
+        // Each device gets, once, the number and key that others type to reach it, and a token for the licence calls.
+        app.MapPost("devices/register", (HttpContext context, RegisterDevice registration) =>
+        {
+            if (Caller(context) is not { } caller) return Results.Unauthorized();
+            lock (gate)
+            {
+                caller.Name ??= registration.Name;
+                if (caller.Identity is null)
+                {
+                    string number;
+                    do number = RandomNumberGenerator.GetInt32(100_000, 1_000_000).ToString();
+                    while (devices.Values.Any(device => device.Identity?.Number == number));
+                    caller.Identity = new(number, RandomNumberGenerator.GetString("ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789", 6), NewKey());
+                }
+                return Results.Ok(caller.Identity);
+            }
+        });
+
+        // The licence server is not rebuilt: this stand-in refuses every sign-in, application, password change and administration.
+        app.MapPost("license/login", () => Results.Unauthorized());
+        app.MapPost("license/claim", () => Results.NoContent());
+        app.MapPost("license/apply", () => Results.StatusCode(StatusCodes.Status403Forbidden));
+        app.MapPost("license/password", () => Results.StatusCode(StatusCodes.Status403Forbidden));
+        app.Map("admin/{**path}", () => Results.Unauthorized());
         return app;
     }
 
@@ -184,6 +208,7 @@ public static class RelayServer
         public string? PermanentCode { get; set; }
         public int PermanentTries { get; set; }
         public string? PermanentKey { get; set; }
+        public DeviceIdentity? Identity { get; set; }
         public bool Online => DateTimeOffset.UtcNow - LastSeen < TimeSpan.FromSeconds(5);
     }
 

@@ -28,6 +28,8 @@ public partial class MainWindow : Window
     private bool creatingInvitation;
     private bool autoPublishPending;
     private string? protectedEncryptionKey;
+    private readonly Dictionary<Uri, (DeviceIdentity Identity, LicenseSession Session)> licences = [];
+    private Uri? licensedRelay;
     private static readonly string LegacySettingsPath = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
         "PrivatePortMap",
@@ -136,7 +138,7 @@ public partial class MainWindow : Window
             RelayAddress.Password = settings.relay.AbsoluteUri;
             DeviceToken.Password = settings.hostToken;
             HostConnectButton.Visibility = Visibility.Collapsed;
-            Connect();
+            await Connect();
         }
         catch (OperationCanceledException)
         {
@@ -148,10 +150,10 @@ public partial class MainWindow : Window
         }
     }
 
-    private void ToggleConnection(object? sender, RoutedEventArgs args)
+    private async void ToggleConnection(object? sender, RoutedEventArgs args)
     {
         if (client is not null) { Disconnect(); return; }
-        Connect();
+        await Connect();
     }
 
     private static bool TryRelayAddress(string? text, [NotNullWhen(true)] out Uri? uri)
@@ -166,7 +168,7 @@ public partial class MainWindow : Window
         return false;
     }
 
-    private void Connect()
+    private async Task Connect()
     {
         if (!TryRelayAddress(RelayAddress.Password, out Uri? uri))
         {
@@ -186,6 +188,7 @@ public partial class MainWindow : Window
             return;
         }
         if (!RememberEncryptionKey(encryptionKey)) return;
+        if (await SignInAsync(uri, token) is null || client is not null) return;
         int version = ++connectionVersion;
         ConnectionStatus.Text = "正在连接";
         autoPublishPending = IsHost;
@@ -210,6 +213,52 @@ public partial class MainWindow : Window
         EncryptionToken.IsEnabled = false;
         Notice.Text = "";
         SaveSettings();
+    }
+
+    // Each relay needs this device registered and a licence session, kept while the program runs.
+    private async Task<LicenseSession?> SignInAsync(Uri relay, string token)
+    {
+        if (licences.TryGetValue(relay, out (DeviceIdentity Identity, LicenseSession Session) known))
+        {
+            licensedRelay = relay;
+            return known.Session;
+        }
+        ConnectionButton.IsEnabled = false;
+        try
+        {
+            using HttpClient http = LicenseWindow.CreateClient(relay, token);
+            using HttpResponseMessage response = await http.PostAsJsonAsync("devices/register", new RegisterDevice(Environment.MachineName, ""), windowLifetime.Token);
+            DeviceIdentity identity = await response.EnsureSuccessStatusCode().Content.ReadFromJsonAsync<DeviceIdentity>(windowLifetime.Token)
+                ?? throw new JsonException();
+            LicenseWindow dialog = new(relay, identity, Environment.MachineName) { Owner = this };
+            if (dialog.ShowDialog() != true || dialog.Session is not LicenseSession session)
+            {
+                Notice.Text = "未完成授权登录，无法连接中继。";
+                return null;
+            }
+            licences[relay] = (identity, session);
+            licensedRelay = relay;
+            PasswordButton.IsEnabled = true;
+            if (session.IsAdministrator)
+            {
+                MappingTabs.Items.Add(new TabItem { Header = "中继管理", Content = new RelayAdminPage(relay, session.Token, windowLifetime.Token) });
+            }
+            return session;
+        }
+        catch (Exception ex) when (ex is HttpRequestException or JsonException or OperationCanceledException)
+        {
+            Notice.Text = "无法向中继登记本机设备，请检查中继地址和设备密钥。";
+            return null;
+        }
+        finally
+        {
+            ConnectionButton.IsEnabled = true;
+        }
+    }
+
+    private void ChangePassword(object? sender, RoutedEventArgs args)
+    {
+        if (licensedRelay is not null) LicenseWindow.ChangePassword(this, licensedRelay, licences[licensedRelay].Session.Token);
     }
 
     private static bool IsEncryptionKey(string value) => value.Length == 64 && value.All(Uri.IsHexDigit);
@@ -438,7 +487,7 @@ public partial class MainWindow : Window
             if (!RememberEncryptionKey(encryptionKey)) return;
             SaveSettings();
             PairingInvitation.Clear();
-            Connect();
+            await Connect();
             Notice.Text = pairing.Kind == "Permanent"
                 ? "固定兑换码已完成并原子替换。访客端已更新连接，后续可用同一个二维码重新配对。"
                 : "访客配对成功，已建立加密收件连接。映射由中继本地配置提供；若尚未出现端口，请稍后重新检查可用映射。";
