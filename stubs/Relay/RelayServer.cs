@@ -31,8 +31,10 @@ public static class RelayServer
         var devices = new ConcurrentDictionary<string, Device>(StringComparer.OrdinalIgnoreCase);
         var meetings = new ConcurrentDictionary<Guid, Meeting>();
         var temporaryCodes = new Dictionary<string, (byte[] Salt, DateTimeOffset Expires)>();
+        var remoteRequests = new Dictionary<Guid, RemoteRequest>();
+        var grants = new Dictionary<(Device Requester, Guid MappingId), string>();
         foreach (var entry in app.Configuration.GetSection("PortMap").GetChildren())
-            if (entry.Value is { Length: 64 } key && key.All(Uri.IsHexDigit)) devices.TryAdd(key, new Device(key));
+            if (entry.Value is { Length: 64 } key && key.All(Uri.IsHexDigit)) devices.TryAdd(key, new Device());
 
         Device? Caller(HttpContext context) =>
             context.Request.Headers.Authorization.ToString() is var header && header.StartsWith("Bearer ", StringComparison.Ordinal)
@@ -41,10 +43,21 @@ public static class RelayServer
             meetings.TryGetValue(jobId, out var meeting) && meeting.Publisher == caller && meetings.TryRemove(jobId, out _) ? meeting : null;
         IEnumerable<Mapping> Published(Device? except) =>
             devices.Values.Where(device => device != except && device.Online).SelectMany(device => device.Mappings).Where(mapping => !mapping.RemoteDesktop);
+        RemoteRequest? Live(Guid id)
+        {
+            if (!remoteRequests.TryGetValue(id, out var request) || request.Expires > DateTimeOffset.UtcNow) return request;
+            remoteRequests.Remove(id);
+            return null;
+        }
+        void Approve(RemoteRequest request)
+        {
+            (request.State, request.Grant) = ("approved", NewKey());
+            grants[(request.Requester, request.Mapping.Id)] = request.Grant;
+        }
         string Issue()
         {
             var key = NewKey();
-            devices[key] = new Device(key);
+            devices[key] = new Device();
             return key;
         }
 
@@ -53,21 +66,30 @@ public static class RelayServer
         app.MapPost("poll", (HttpContext context, PollRequest request) =>
         {
             if (Caller(context) is not { } caller) return Results.Unauthorized();
-            (caller.Name, caller.Mappings, caller.Policy, caller.LastSeen) = (request.DeviceName, request.Mappings, request.RemotePolicy, DateTimeOffset.UtcNow);
+            (caller.Name, caller.Mappings, caller.Policy, caller.LastSeen) = (request.DeviceName ?? caller.Name, request.Mappings, request.RemotePolicy, DateTimeOffset.UtcNow);
             var jobs = new List<Job>();
             while (caller.Jobs.TryDequeue(out var job)) jobs.Add(job);
-            return Results.Ok(new PollResponse([.. Published(caller)], [.. jobs], []));
+            RemotePrompt[] prompts;
+            lock (gate)
+                prompts = [.. remoteRequests.Keys.ToArray().Select(Live).Where(pending => pending?.Target == caller && pending.State == "pending")
+                    .Select(pending => new RemotePrompt(pending!.Id, pending.Requester.Identity?.Number ?? "", pending.Requester.Name ?? ""))];
+            return Results.Ok(new PollResponse([.. Published(caller)], [.. jobs], prompts));
         });
 
         // The receiver waits here until the publisher attaches to the job queued for it; then both are carried through.
         app.Map("open/{mappingId:guid}", async (HttpContext context, Guid mappingId) =>
         {
-            if (Caller(context) is null) return Results.Unauthorized();
-            var publisher = devices.Values.FirstOrDefault(device => device.Online && device.Mappings.Any(mapping => mapping.Id == mappingId));
+            if (Caller(context) is not { } caller) return Results.Unauthorized();
+            var (publisher, mapping) = devices.Values.Where(device => device.Online)
+                .SelectMany(device => device.Mappings.Select(mapping => (device, mapping))).FirstOrDefault(pair => pair.mapping.Id == mappingId);
             if (publisher is null) return Results.NotFound();
+            // A remote desktop is open only to the requester it was granted to; the grant keys its tunnel.
+            string? grant = null;
+            lock (gate) if (mapping.RemoteDesktop && !grants.TryGetValue((caller, mappingId), out grant)) grant = "";
+            if (grant is not null && !Same(context.Request.Headers["X-PPM-Mapping-Grant"].ToString(), grant)) return Results.StatusCode(StatusCodes.Status403Forbidden);
             if (!context.WebSockets.IsWebSocketRequest) return Results.BadRequest();
             using var receiver = await context.WebSockets.AcceptWebSocketAsync(TunnelProtocol.EncryptedSubprotocol);
-            var job = new Job(Guid.NewGuid(), mappingId);
+            var job = new Job(Guid.NewGuid(), mappingId, grant);
             var meeting = new Meeting(publisher, receiver, new(TaskCreationOptions.RunContinuationsAsynchronously));
             meetings[job.Id] = meeting;
             publisher.Jobs.Enqueue(job);
@@ -159,6 +181,49 @@ public static class RelayServer
             }
         });
 
+        app.MapPost("remote/request", (HttpContext context, RemoteConnect request) =>
+        {
+            if (Caller(context) is not { } caller) return Results.Unauthorized();
+            lock (gate)
+            {
+                var now = DateTimeOffset.UtcNow;
+                while (caller.RemoteAttempts.TryPeek(out var attempt) && now - attempt > TimeSpan.FromMinutes(1)) caller.RemoteAttempts.Dequeue();
+                if (caller.RemoteAttempts.Count >= 5) return Results.StatusCode(StatusCodes.Status429TooManyRequests);
+                caller.RemoteAttempts.Enqueue(now);
+                var target = devices.Values.FirstOrDefault(device => device.Online && device.Identity?.Number == request.DeviceNumber);
+                var policy = target?.Policy;
+                var mapping = target?.Mappings.FirstOrDefault(mapping => mapping.RemoteDesktop && mapping.Id == policy?.MappingId);
+                if (target is null || policy is null || mapping is null || !Same(request.DeviceKey, policy.DeviceKey)) return Results.NotFound();
+                if (remoteRequests.Keys.ToArray().Select(Live).Any(pending => pending?.Requester == caller && pending.Target == target && pending.State == "pending"))
+                    return Results.Conflict();
+                var remote = new RemoteRequest(caller, target, mapping);
+                remoteRequests[remote.Id] = remote;
+                if (policy.Unattended && caller.Identity is { } identity && policy.TrustedDevices.Contains(identity.Number)) Approve(remote);
+                return Results.Ok(new RemoteTicket(remote.Id));
+            }
+        });
+
+        app.MapGet("remote/requests/{id:guid}", (HttpContext context, Guid id) =>
+        {
+            if (Caller(context) is not { } caller) return Results.Unauthorized();
+            lock (gate)
+                return Live(id) is { } request && request.Requester == caller
+                    ? Results.Ok(request.State == "approved" ? new RemoteStatus(request.State, request.Mapping, request.Grant) : new RemoteStatus(request.State))
+                    : Results.NotFound();
+        });
+
+        app.MapPost("remote/requests/{id:guid}/decision", (HttpContext context, Guid id, RemoteDecision decision) =>
+        {
+            if (Caller(context) is not { } caller) return Results.Unauthorized();
+            lock (gate)
+            {
+                if (Live(id) is not { State: "pending" } request || request.Target != caller) return Results.NotFound();
+                if (decision.Allow) Approve(request);
+                else request.State = "denied";
+                return Results.NoContent();
+            }
+        });
+
         // The licence server is not rebuilt: this stand-in refuses every sign-in, application, password change and administration.
         app.MapPost("license/login", () => Results.Unauthorized());
         app.MapPost("license/claim", () => Results.NoContent());
@@ -171,7 +236,7 @@ public static class RelayServer
     static string NewKey() => Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
 
     static bool Same(string given, string expected) =>
-        CryptographicOperations.FixedTimeEquals(Encoding.ASCII.GetBytes(given.ToUpperInvariant()), Encoding.ASCII.GetBytes(expected.ToUpperInvariant()));
+        CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(given), Encoding.UTF8.GetBytes(expected));
 
     // Carries every message from one side to the other until it closes, then closes the other side too.
     static async Task CarryAsync(WebSocket from, WebSocket to)
@@ -197,9 +262,8 @@ public static class RelayServer
         }
     }
 
-    sealed class Device(string key)
+    sealed class Device
     {
-        public string Key { get; } = key;
         public string? Name { get; set; }
         public Mapping[] Mappings { get; set; } = [];
         public RemotePolicy? Policy { get; set; }
@@ -209,7 +273,19 @@ public static class RelayServer
         public int PermanentTries { get; set; }
         public string? PermanentKey { get; set; }
         public DeviceIdentity? Identity { get; set; }
+        public Queue<DateTimeOffset> RemoteAttempts { get; } = new();
         public bool Online => DateTimeOffset.UtcNow - LastSeen < TimeSpan.FromSeconds(5);
+    }
+
+    sealed class RemoteRequest(Device requester, Device target, Mapping mapping)
+    {
+        public Guid Id { get; } = Guid.NewGuid();
+        public Device Requester { get; } = requester;
+        public Device Target { get; } = target;
+        public Mapping Mapping { get; } = mapping;
+        public DateTimeOffset Expires { get; } = DateTimeOffset.UtcNow.AddMinutes(2);
+        public string State { get; set; } = "pending";
+        public string? Grant { get; set; }
     }
 
     sealed record Meeting(Device Publisher, WebSocket Receiver, TaskCompletionSource<string?> Outcome);

@@ -1,4 +1,5 @@
 extern alias relay;
+using System.Net.Http.Json;
 using System.Security.Cryptography;
 using Microsoft.AspNetCore.Builder;
 using Xunit;
@@ -9,13 +10,13 @@ namespace PrivatePortMap;
 public sealed class RelayFixture : IAsyncLifetime
 {
     public static readonly string Data = Directory.CreateTempSubdirectory("ppm-").FullName;
-    public readonly string Publisher = NewKey(), Receiver = NewKey();
+    public readonly string[] Keys = [.. Enumerable.Range(0, 8).Select(_ => NewKey())];
     public readonly WebApplication App;
 
     public RelayFixture()
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Data);
-        App = StartRelay("http://127.0.0.1:0", $"--PortMap:Publisher={Publisher}", $"--PortMap:Receiver={Receiver}");
+        App = StartRelay("http://127.0.0.1:0", [.. Keys.Select((key, index) => $"--PortMap:Device{index}={key}")]);
     }
 
     public Uri Address => new(App.Urls.First() + "/");
@@ -29,6 +30,13 @@ public sealed class RelayFixture : IAsyncLifetime
 
     public async Task DisposeAsync() => await App.DisposeAsync();
 
+    public async Task<DeviceIdentity> RegisterAsync(string key)
+    {
+        using var http = new HttpClient { BaseAddress = Address, DefaultRequestHeaders = { Authorization = new("Bearer", key) } };
+        using var response = await http.PostAsJsonAsync("devices/register", new RegisterDevice(key[..6], ""));
+        return (await response.EnsureSuccessStatusCode().Content.ReadFromJsonAsync<DeviceIdentity>())!;
+    }
+
     // A client as MainWindow.Connect makes it; `available` completes once the relay offers it the awaited mapping.
     internal TransferClient Client(string key, string transferKey, Mapping? awaited, out Task available, Action<string>? log = null,
         Action<RemotePrompt[]>? prompts = null)
@@ -39,3 +47,6 @@ public sealed class RelayFixture : IAsyncLifetime
             log ?? (_ => { }), remoteRequests: prompts);
     }
 }
+
+[CollectionDefinition("relay")]
+public sealed class RelayCollection : ICollectionFixture<RelayFixture>;

@@ -6,12 +6,13 @@ using Xunit;
 
 namespace PrivatePortMap;
 
-public class TransferTests(RelayFixture relay) : IClassFixture<RelayFixture>
+[Collection("relay")]
+public class TransferTests(RelayFixture relay)
 {
-    static readonly TimeSpan Patience = TimeSpan.FromSeconds(15);
+    internal static readonly TimeSpan Patience = TimeSpan.FromSeconds(15);
     readonly string transferKey = RelayFixture.NewKey();
 
-    static int TcpEcho(CancellationToken stop)
+    internal static int TcpEcho(CancellationToken stop)
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
@@ -27,7 +28,7 @@ public class TransferTests(RelayFixture relay) : IClassFixture<RelayFixture>
         return ((IPEndPoint)listener.LocalEndpoint).Port;
     }
 
-    static async Task<string> ExchangeTcpAsync(int port)
+    internal static async Task<string> ExchangeTcpAsync(int port)
     {
         using var tcp = new TcpClient();
         await tcp.ConnectAsync(IPAddress.Loopback, port);
@@ -43,9 +44,9 @@ public class TransferTests(RelayFixture relay) : IClassFixture<RelayFixture>
     {
         using var stop = new CancellationTokenSource();
         var mapping = new Mapping(Guid.NewGuid(), "echo", TcpEcho(stop.Token), "TCP");
-        using var publisher = relay.Client(relay.Publisher, transferKey, null, out _);
+        using var publisher = relay.Client(relay.Keys[0], transferKey, null, out _);
         publisher.Publish(mapping);
-        using var receiver = relay.Client(relay.Receiver, transferKey, mapping, out var available);
+        using var receiver = relay.Client(relay.Keys[1], transferKey, mapping, out var available);
         await available.WaitAsync(Patience);
         var local = receiver.Receive(mapping, 0);
         Assert.Equal("ping", await ExchangeTcpAsync(local));
@@ -67,9 +68,9 @@ public class TransferTests(RelayFixture relay) : IClassFixture<RelayFixture>
             }
         });
         var mapping = new Mapping(Guid.NewGuid(), "echo", ((IPEndPoint)echo.Client.LocalEndPoint!).Port, "UDP");
-        using var publisher = relay.Client(relay.Publisher, transferKey, null, out _);
+        using var publisher = relay.Client(relay.Keys[0], transferKey, null, out _);
         publisher.Publish(mapping);
-        using var receiver = relay.Client(relay.Receiver, transferKey, mapping, out var available);
+        using var receiver = relay.Client(relay.Keys[1], transferKey, mapping, out var available);
         await available.WaitAsync(Patience);
         var local = receiver.Receive(mapping, 0);
         using var udp = new UdpClient();
@@ -85,9 +86,9 @@ public class TransferTests(RelayFixture relay) : IClassFixture<RelayFixture>
         using var stop = new CancellationTokenSource();
         var mapping = new Mapping(Guid.NewGuid(), "echo", TcpEcho(stop.Token), "TCP");
         var errors = new TaskCompletionSource<string>();
-        using var publisher = relay.Client(relay.Publisher, transferKey, null, out _);
+        using var publisher = relay.Client(relay.Keys[0], transferKey, null, out _);
         publisher.Publish(mapping);
-        using var receiver = relay.Client(relay.Receiver, RelayFixture.NewKey(), mapping, out var available, message => errors.TrySetResult(message));
+        using var receiver = relay.Client(relay.Keys[1], RelayFixture.NewKey(), mapping, out var available, message => errors.TrySetResult(message));
         await available.WaitAsync(Patience);
         var local = receiver.Receive(mapping, 0);
         await Assert.ThrowsAnyAsync<Exception>(() => ExchangeTcpAsync(local));
@@ -105,7 +106,7 @@ public class TransferTests(RelayFixture relay) : IClassFixture<RelayFixture>
             using var device = new HttpClient { BaseAddress = relay.Address, DefaultRequestHeaders = { Authorization = new("Bearer", key) } };
             return (await device.PostAsync("pairing/create", null)).StatusCode;
         }
-        var message = ClientInvitationMessage.Create((await TransferClient.CreateInvitationAsync(relay.Address, relay.Publisher, default)).Code, transferKey);
+        var message = ClientInvitationMessage.Create((await TransferClient.CreateInvitationAsync(relay.Address, relay.Keys[0], default)).Code, transferKey);
         var passphrase = message.Split(':')[1];
         var secret = Convert.ToHexString(SharedSecretEnvelope.RedemptionSecret(passphrase, Convert.FromHexString(message.Split("salt=")[1][..32])));
         Assert.Equal(HttpStatusCode.Forbidden, (await Redeem(passphrase, RelayFixture.NewKey())).StatusCode);
@@ -114,7 +115,7 @@ public class TransferTests(RelayFixture relay) : IClassFixture<RelayFixture>
         Assert.Equal(HttpStatusCode.OK, await Use(pairing.TransferKey));
         Assert.Equal(HttpStatusCode.NotFound, (await Redeem(passphrase, secret)).StatusCode);
 
-        var permanent = (await TransferClient.CreateInvitationAsync(relay.Address, relay.Publisher, default, permanent: true)).Code;
+        var permanent = (await TransferClient.CreateInvitationAsync(relay.Address, relay.Keys[0], default, permanent: true)).Code;
         Assert.Equal(100, permanent.Length);
         var keys = new List<string>();
         for (var attempt = 0; attempt < 3; attempt++)

@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using System.ComponentModel;
+using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Net;
@@ -13,6 +14,7 @@ using System.Text;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
+using Microsoft.Win32;
 
 namespace PrivatePortMap;
 
@@ -30,6 +32,12 @@ public partial class MainWindow : Window
     private string? protectedEncryptionKey;
     private readonly Dictionary<Uri, (DeviceIdentity Identity, LicenseSession Session)> licences = [];
     private Uri? licensedRelay;
+    private RemoteOptions remoteOptions;
+    private readonly RemoteDesktopPage remotePage;
+    private readonly TabItem remoteTab;
+    private readonly Mapping remoteMapping = new(Guid.NewGuid(), "远程桌面", 3389, "TCP", RemoteDesktop: true);
+    private Guid? remoteReception;
+    private const string TerminalServerKey = @"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Control\Terminal Server";
     private static readonly string LegacySettingsPath = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
         "PrivatePortMap",
@@ -115,7 +123,12 @@ public partial class MainWindow : Window
         Publications.ItemsSource = published;
         Available.ItemsSource = available;
         Presets.ItemsSource = PortPreset.All;
-        Closed += delegate { windowLifetime.Cancel(); Disconnect(); windowLifetime.Dispose(); };
+        remoteOptions = s.Remote ?? new RemoteOptions();
+        remotePage = new RemoteDesktopPage(remoteOptions, [], SaveRemoteOptionsAsync, SetWindowsRemoteDesktopAsync, IsWindowsRemoteDesktopEnabled,
+            ConnectRemoteAsync, RespondRemoteAsync, DisconnectRemote);
+        remoteTab = new TabItem { Header = "远程桌面", Content = remotePage };
+        MappingTabs.Items.Add(remoteTab);
+        Closed += delegate { windowLifetime.Cancel(); remotePage.Shutdown(); Disconnect(); windowLifetime.Dispose(); };
         Loaded += OnLoaded;
     }
 
@@ -189,6 +202,8 @@ public partial class MainWindow : Window
         }
         if (!RememberEncryptionKey(encryptionKey)) return;
         if (await SignInAsync(uri, token) is null || client is not null) return;
+        DeviceIdentity identity = licences[uri].Identity;
+        remoteTab.Header = $"远程桌面 · 本机编号 {identity.Number} · 密钥 {identity.Key}";
         int version = ++connectionVersion;
         ConnectionStatus.Text = "正在连接";
         autoPublishPending = IsHost;
@@ -207,12 +222,121 @@ public partial class MainWindow : Window
         }), message => Dispatcher.BeginInvoke(() =>
         {
             if (version == connectionVersion) Notice.Text = "转发连接遇到错误，请检查两端连接和传输密钥。";
+        }), remoteRequests: prompts => Dispatcher.BeginInvoke(() =>
+        {
+            if (version == connectionVersion) remotePage.SetPrompts(prompts);
         }));
         ConnectionButton.Content = "断开";
         RelayAddress.IsEnabled = DeviceToken.IsEnabled = false;
         EncryptionToken.IsEnabled = false;
         Notice.Text = "";
         SaveSettings();
+        ApplyRemoteOptions();
+    }
+
+    private Task<string> SaveRemoteOptionsAsync(RemoteOptions options)
+    {
+        remoteOptions = options;
+        SaveSettings();
+        return Task.FromResult(ApplyRemoteOptions());
+    }
+
+    // Publishes this machine's remote desktop through the relay while both the options and Windows allow it.
+    private string ApplyRemoteOptions()
+    {
+        bool hosting = remoteOptions.Enabled && IsWindowsRemoteDesktopEnabled();
+        if (remoteOptions.Enabled && !hosting) remotePage.ShowUnsupportedHosting("Windows 远程桌面尚未开启，开启后才能通过中继接收远程连接。");
+        if (client is null || licensedRelay is null) return "设置已保存，连接中继后生效。";
+        if (!hosting)
+        {
+            client.StopPublishing(remoteMapping.Id);
+            return "设置已保存，本机当前不通过中继接收远程连接。";
+        }
+        try
+        {
+            client.Publish(remoteMapping);
+            client.SetRemotePolicy(new RemotePolicy(licences[licensedRelay].Identity.Key, remoteMapping.Id, remoteOptions.Unattended, remoteOptions.TrustedDevices ?? []));
+            return "设置已保存，本机可通过中继接收远程连接。";
+        }
+        catch (InvalidOperationException ex)
+        {
+            return ex.Message;
+        }
+    }
+
+    private static bool IsWindowsRemoteDesktopEnabled() => Registry.GetValue(TerminalServerKey, "fDenyTSConnections", 1) is 0;
+
+    private async Task<string?> SetWindowsRemoteDesktopAsync(bool enable)
+    {
+        ProcessStartInfo info = new(Path.Combine(Environment.SystemDirectory, "reg.exe"))
+        {
+            Arguments = $"add \"{TerminalServerKey}\" /v fDenyTSConnections /t REG_DWORD /d {(enable ? 0 : 1)} /f",
+            UseShellExecute = true,
+            Verb = "runas",
+            WindowStyle = ProcessWindowStyle.Hidden,
+        };
+        try
+        {
+            using Process? process = Process.Start(info);
+            if (process is null) return "无法启动 Windows 设置程序。";
+            await process.WaitForExitAsync(windowLifetime.Token);
+            if (process.ExitCode != 0) return "无法修改 Windows 远程桌面设置。";
+        }
+        catch (Win32Exception)
+        {
+            return "需要管理员授权才能修改 Windows 远程桌面设置。";
+        }
+        catch (OperationCanceledException)
+        {
+            return "操作已取消。";
+        }
+        ApplyRemoteOptions();
+        return null;
+    }
+
+    private async Task ConnectRemoteAsync(string number, string key, Action<string> progress, CancellationToken cancellation)
+    {
+        TransferClient client = this.client ?? throw new InvalidOperationException("请先连接中继。");
+        using CancellationTokenSource timeout = CancellationTokenSource.CreateLinkedTokenSource(cancellation);
+        timeout.CancelAfter(TimeSpan.FromMinutes(2));
+        RemoteTicket ticket = await client.RequestDesktopAsync(number, key, timeout.Token);
+        progress("已发送请求，正在等待对方确认…");
+        RemoteStatus status;
+        while ((status = await client.GetDesktopStatusAsync(ticket.Id, timeout.Token)).State == "pending")
+        {
+            await Task.Delay(TimeSpan.FromSeconds(1), timeout.Token);
+        }
+        if (status is not { State: "approved", Mapping: Mapping mapping, Grant: string grant })
+        {
+            throw new InvalidOperationException(status.State == "denied" ? "对方拒绝了远程连接请求。" : "远程连接请求已过期，请重新请求。");
+        }
+        DisconnectRemote();
+        int port = client.Receive(mapping, 0, grant);
+        remoteReception = mapping.Id;
+        Process.Start(new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, "mstsc.exe"), $"/v:127.0.0.1:{port}"))?.Dispose();
+        progress($"对方已允许，远程桌面已通过本机端口 {port} 打开。");
+    }
+
+    private void DisconnectRemote()
+    {
+        if (remoteReception is Guid id) client?.StopReceiving(id);
+        remoteReception = null;
+    }
+
+    private async Task<string> RespondRemoteAsync(RemotePrompt prompt, bool allow, bool trust, CancellationToken cancellation)
+    {
+        TransferClient client = this.client ?? throw new InvalidOperationException("请先连接中继。");
+        await client.RespondToDesktopRequestAsync(prompt.Id, allow, cancellation);
+        if (!allow) return "已拒绝该远程请求。";
+        if (!trust) return "已允许本次远程连接。";
+        string[] trusted = remoteOptions.TrustedDevices ?? [];
+        if (!trusted.Contains(prompt.DeviceNumber))
+        {
+            remoteOptions = remoteOptions with { TrustedDevices = [.. trusted, prompt.DeviceNumber] };
+            SaveSettings();
+            ApplyRemoteOptions();
+        }
+        return $"已允许，并信任设备 {prompt.DeviceNumber}。";
     }
 
     // Each relay needs this device registered and a licence session, kept while the program runs.
@@ -732,7 +856,8 @@ public partial class MainWindow : Window
             published.Select(row => row.Mapping).ToArray(),
             savedPairing,
             targets,
-            protectedEncryptionKey));
+            protectedEncryptionKey,
+            Remote: remoteOptions));
     }
 
     private void WriteSettings(Settings settings)
@@ -772,7 +897,8 @@ public partial class MainWindow : Window
         SavedPairing? Pairing = null,
         Dictionary<Guid, string>? Targets = null,
         string? EncryptionKey = null,
-        bool RelayProtected = false);
+        bool RelayProtected = false,
+        RemoteOptions? Remote = null);
 
     private sealed record SavedPairing(string Relay, string ProtectedKey);
 }
