@@ -85,8 +85,10 @@ public static class RelayServer
             if (publisher is null) return Results.NotFound();
             // A remote desktop is open only to the requester it was granted to; the grant keys its tunnel.
             string? grant = null;
-            lock (gate) if (mapping.RemoteDesktop && !grants.TryGetValue((caller, mappingId), out grant)) grant = "";
-            if (grant is not null && !Same(context.Request.Headers["X-PPM-Mapping-Grant"].ToString(), grant)) return Results.StatusCode(StatusCodes.Status403Forbidden);
+            bool refused;
+            lock (gate)
+                refused = mapping.RemoteDesktop && (!grants.TryGetValue((caller, mappingId), out grant) || !Same(context.Request.Headers["X-PPM-Mapping-Grant"].ToString(), grant));
+            if (refused) return Results.StatusCode(StatusCodes.Status403Forbidden);
             if (!context.WebSockets.IsWebSocketRequest) return Results.BadRequest();
             using var receiver = await context.WebSockets.AcceptWebSocketAsync(TunnelProtocol.EncryptedSubprotocol);
             var job = new Job(Guid.NewGuid(), mappingId, grant);

@@ -42,6 +42,8 @@ public class RemoteDesktopTests(RelayFixture relay)
         var status = await requester.GetDesktopStatusAsync(ticket.Id, default);
         Assert.Equal("approved", status.State);
         Assert.Equal("ping", await ExchangeTcpAsync(requester.Receive(status.Mapping!, 0, status.Grant)));
+        requester.StopReceiving(status.Mapping!.Id);
+        await Assert.ThrowsAnyAsync<Exception>(() => ExchangeTcpAsync(requester.Receive(status.Mapping, 0, RelayFixture.NewKey())));
         stop.Cancel();
     }
 
