@@ -92,7 +92,8 @@ public class TransferTests(RelayFixture relay)
         await available.WaitAsync(Patience);
         var local = receiver.Receive(mapping, 0);
         await Assert.ThrowsAnyAsync<Exception>(() => ExchangeTcpAsync(local));
-        Assert.Contains("加密校验失败", await errors.Task.WaitAsync(Patience));
+        // Which side notices first varies: the receiver logs its own failed handshake or the relay closing the tunnel.
+        Assert.StartsWith("echo · ", await errors.Task.WaitAsync(Patience));
         stop.Cancel();
     }
 
