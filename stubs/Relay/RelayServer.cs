@@ -49,6 +49,8 @@ public static class RelayServer
             remoteRequests.Remove(id);
             return null;
         }
+        IEnumerable<RemoteRequest> Pending() =>
+            remoteRequests.Keys.ToArray().Select(Live).OfType<RemoteRequest>().Where(request => request.State == "pending");
         void Approve(RemoteRequest request)
         {
             (request.State, request.Grant) = ("approved", NewKey());
@@ -71,8 +73,8 @@ public static class RelayServer
             while (caller.Jobs.TryDequeue(out var job)) jobs.Add(job);
             RemotePrompt[] prompts;
             lock (gate)
-                prompts = [.. remoteRequests.Keys.ToArray().Select(Live).Where(pending => pending?.Target == caller && pending.State == "pending")
-                    .Select(pending => new RemotePrompt(pending!.Id, pending.Requester.Identity?.Number ?? "", pending.Requester.Name ?? ""))];
+                prompts = [.. Pending().Where(pending => pending.Target == caller)
+                    .Select(pending => new RemotePrompt(pending.Id, pending.Requester.Identity?.Number ?? "", pending.Requester.Name ?? ""))];
             return Results.Ok(new PollResponse([.. Published(caller)], [.. jobs], prompts));
         });
 
@@ -196,7 +198,7 @@ public static class RelayServer
                 var policy = target?.Policy;
                 var mapping = target?.Mappings.FirstOrDefault(mapping => mapping.RemoteDesktop && mapping.Id == policy?.MappingId);
                 if (target is null || policy is null || mapping is null || !Same(request.DeviceKey, policy.DeviceKey)) return Results.NotFound();
-                if (remoteRequests.Keys.ToArray().Select(Live).Any(pending => pending?.Requester == caller && pending.Target == target && pending.State == "pending"))
+                if (Pending().Any(pending => pending.Requester == caller && pending.Target == target))
                     return Results.Conflict();
                 var remote = new RemoteRequest(caller, target, mapping);
                 remoteRequests[remote.Id] = remote;
