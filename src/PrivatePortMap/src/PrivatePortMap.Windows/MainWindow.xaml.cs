@@ -502,7 +502,7 @@ public partial class MainWindow : Window
         // Network and relay replies may come back on a worker thread. Read the
         // visible PasswordBox on the UI thread and pass only the cancellation
         // token into the client's asynchronous work.
-        string redeemedCode = PairingInvitation.Password;
+        string redeemedCode = PairingInvitation.Password.Trim();
         try
         {
             HttpClient http = new();
@@ -612,6 +612,7 @@ public partial class MainWindow : Window
             SaveSettings();
             PairingInvitation.Clear();
             await Connect();
+            if (client is null) return;
             Notice.Text = pairing.Kind == "Permanent"
                 ? "固定兑换码已完成并原子替换。访客端已更新连接，后续可用同一个二维码重新配对。"
                 : "访客配对成功，已建立加密收件连接。映射由中继本地配置提供；若尚未出现端口，请稍后重新检查可用映射。";
