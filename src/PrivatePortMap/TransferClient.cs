@@ -325,14 +325,14 @@ sealed class TransferClient : IDisposable
             socket.Options.SetRequestHeader("Authorization", $"Bearer {token}");
             var initiator = path.StartsWith("open/", StringComparison.Ordinal);
             if (initiator && tunnelKey is not null) socket.Options.SetRequestHeader("X-PPM-Mapping-Grant", tunnelKey);
-            socket.Options.AddSubProtocol("ppm-e2ee-v1");
+            socket.Options.AddSubProtocol(TunnelProtocol.EncryptedSubprotocol);
             socket.Options.KeepAliveInterval = TimeSpan.FromSeconds(20);
             socket.Options.KeepAliveTimeout = TimeSpan.FromSeconds(15);
             var builder = new UriBuilder(new Uri(http.BaseAddress!, path)) { Scheme = http.BaseAddress!.Scheme == "https" ? "wss" : "ws" };
             trace?.Invoke("开始连接 WebSocket");
             await socket.ConnectAsync(builder.Uri, timeout.Token).ConfigureAwait(false);
             trace?.Invoke("WebSocket 已连接");
-            if (socket.SubProtocol != "ppm-e2ee-v1") throw new InvalidDataException("中继未启用加密协议，请更新中继。");
+            if (socket.SubProtocol != TunnelProtocol.EncryptedSubprotocol) throw new InvalidDataException("中继未启用加密协议，请更新中继。");
             if (initiator)
             {
                 timeout.CancelAfter(TimeSpan.FromSeconds(14));
@@ -419,7 +419,7 @@ sealed class TransferClient : IDisposable
         shutdown.Cancel();
         // 清零内存中的密钥
         if (encryptionKey != null)
-            System.Security.Cryptography.CryptographicOperations.ZeroMemory(encryptionKey);
+            CryptographicOperations.ZeroMemory(encryptionKey);
         foreach (var id in receptions.Keys) StopReceiving(id);
         foreach (var id in publications.Keys) StopPublishing(id);
         http.Dispose();
