@@ -68,8 +68,8 @@ public partial class MainWindow : Window
             PermanentCodeButton.Visibility = Visibility.Collapsed;
             EncryptionKeyButton.Visibility = Visibility.Collapsed;
         }
-        Settings s = LoadSettings();
-        protectedEncryptionKey = s.EncryptionKey;
+        Settings settings = LoadSettings();
+        protectedEncryptionKey = settings.EncryptionKey;
         if (protectedEncryptionKey is not null)
         {
             try
@@ -81,9 +81,9 @@ public partial class MainWindow : Window
                 Notice.Text = "无法读取传输密钥，请重新填写。";
             }
         }
-        RelayAddress.Password = s.Relay;
-        savedPairing = s.Pairing;
-        if (TryRelayAddress(s.Relay, out Uri? savedRelay) && savedPairing?.Relay == savedRelay.AbsoluteUri)
+        RelayAddress.Password = settings.Relay;
+        savedPairing = settings.Pairing;
+        if (TryRelayAddress(settings.Relay, out Uri? savedRelay) && savedPairing?.Relay == savedRelay.AbsoluteUri)
         {
             try
             {
@@ -108,12 +108,12 @@ public partial class MainWindow : Window
             DeviceToken.Clear();
             pairedKeyAddress = null;
         };
-        (IsGuest ? [] : s.Rules ?? [])
+        (IsGuest ? [] : settings.Rules ?? [])
             .Where(rule => rule is not null && rule.Valid)
             .ToList()
             .ForEach(rule =>
             {
-                if (s.Targets?.TryGetValue(rule.Id, out string? target) == true && TryTargetAddress(target, out IPAddress? address))
+                if (settings.Targets?.TryGetValue(rule.Id, out string? target) == true && TryTargetAddress(target, out IPAddress? address))
                 {
                     published.Add(new RuleRow(rule) { Target = address });
                     return;
@@ -123,7 +123,7 @@ public partial class MainWindow : Window
         Publications.ItemsSource = published;
         Available.ItemsSource = available;
         Presets.ItemsSource = PortPreset.All;
-        remoteOptions = s.Remote ?? new RemoteOptions();
+        remoteOptions = settings.Remote ?? new RemoteOptions();
         remotePage = new RemoteDesktopPage(remoteOptions, [], SaveRemoteOptionsAsync, SetWindowsRemoteDesktopAsync, IsWindowsRemoteDesktopEnabled,
             ConnectRemoteAsync, RespondRemoteAsync, DisconnectRemote);
         remoteTab = new TabItem { Header = "远程桌面", Content = remotePage };
@@ -146,10 +146,10 @@ public partial class MainWindow : Window
     {
         try
         {
-            (Uri relay, string hostToken) settings = await InstalledRole.DiscoverHostAsync(
+            (Uri relay, string hostToken) host = await InstalledRole.DiscoverHostAsync(
                 TryRelayAddress(RelayAddress.Password, out Uri? configured) ? configured : null, windowLifetime.Token);
-            RelayAddress.Password = settings.relay.AbsoluteUri;
-            DeviceToken.Password = settings.hostToken;
+            RelayAddress.Password = host.relay.AbsoluteUri;
+            DeviceToken.Password = host.hostToken;
             HostConnectButton.Visibility = Visibility.Collapsed;
             await Connect();
         }
@@ -602,8 +602,7 @@ public partial class MainWindow : Window
             PairingResult pairing = await RedeemPairingAsync(http, uri, redemptionSecret, redeemedCode, windowLifetime.Token);
             if (pairing.Kind == "Permanent")
             {
-                SavedPairing permanentRecord = new(uri.AbsoluteUri, Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(pairing.TransferKey), null, DataProtectionScope.CurrentUser)));
-                savedPairing = permanentRecord;
+                savedPairing = new(uri.AbsoluteUri, Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(pairing.TransferKey), null, DataProtectionScope.CurrentUser)));
                 pairedKeyAddress = uri;
                 DeviceToken.Password = pairing.TransferKey;
             }
@@ -731,7 +730,6 @@ public partial class MainWindow : Window
 
     private void PublishRows(IEnumerable<RuleRow> rows)
     {
-        TransferClient? client = this.client;
         if (IsGuest || client is null) return;
         foreach (RuleRow row in rows.Where(row => row.State != "已发布"))
         {
