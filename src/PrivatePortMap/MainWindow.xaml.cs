@@ -505,7 +505,7 @@ public partial class MainWindow : Window
         string redeemedCode = PairingInvitation.Password.Trim();
         try
         {
-            HttpClient http = new();
+            using HttpClient http = new();
             string redemptionSecret;
             string encryptionKey;
             if (redeemedCode.StartsWith("PPM1:", StringComparison.Ordinal))
